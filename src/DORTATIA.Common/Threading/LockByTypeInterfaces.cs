@@ -21,4 +21,11 @@ namespace QuaraNo.Common.Threading
         Task<bool> WaitForLockAsync(TK lockValue, TimeSpan retry, TimeSpan expiration, Action<CancellationToken> action, Action<Exception> onError, CancellationToken cancellationToken);
         Task<bool> LockedActionAsync(TK lockValue, TimeSpan expiration, Action<CancellationToken> action, Action<Exception> onError, CancellationToken cancellationToken);
     }
+
+    /// <summary>
+    /// Lock on TK values for the type T
+    /// </summary>
+    public interface ILock<T, TK> : ILockByType<TK>
+        where TK : struct
+    { }
 }
