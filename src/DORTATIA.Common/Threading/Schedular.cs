@@ -181,7 +181,7 @@ namespace QuaraNo.Common.Threading
                 if (this._day == -2 || (this._day > -1 && current.Day == this._day)) matches += (int)eScheduleMatches.day;
                 if (this._hour == -2 || (this._hour > -1 && current.Hour == this._hour)) matches += (int)eScheduleMatches.hour;
                 if (this._minute == -2 || (this._minute > -1 && current.Minute == this._minute)) matches += (int)eScheduleMatches.minute;
-                if (this._dayofweek == -2 || (this._dayofweek > -1 && (int)current.DayOfWeek == this._dayofweek)) matches += (int)eScheduleMatches.dayofweek;
+                if (this._dayofweek == -2 || (this._dayofweek > -1 && (int)current.DayOfWeek == this._dayofweek % 7)) matches += (int)eScheduleMatches.dayofweek;
 
                 if (req > 0)
                     lastMatch = (matches == req);

@@ -39,7 +39,9 @@ namespace QuaraNo.Common.Threading
         /// </summary>
         public void Remove(T obj)
         {
-            this._list = new ConcurrentBag<T>(this._list.Except(new T[] { obj }));
+            var items = this._list.ToList();
+            items.Remove(obj);
+            this._list = new ConcurrentBag<T>(items);
         }
 
         /// <summary>
