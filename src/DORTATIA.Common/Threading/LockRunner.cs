@@ -1,6 +1,7 @@
 namespace QuaraNo.Common.Threading
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Threading;
     using System.Threading.Tasks;
     using Microsoft.Extensions.Logging;
@@ -52,6 +53,108 @@ namespace QuaraNo.Common.Threading
         }
 
 
+    }
+
+    /// <summary>
+    /// In-process lock on TK values for the type T
+    /// The held values are shared by every LockRunner of the same T and TK
+    /// </summary>
+    public class LockRunner<T, TK> : ILock<T, TK>
+        where TK : struct
+    {
+        static readonly ConcurrentDictionary<TK, bool> HeldValues = new ConcurrentDictionary<TK, bool>();
+
+        public LockRunner() : this(CancellationToken.None) { }
+
+        public LockRunner(CancellationToken cancellationToken)
+        {
+            this.CancellationToken = cancellationToken;
+        }
+
+        public CancellationToken CancellationToken { get; }
+
+        public ILogger Logger { get; set; } = null;
+
+        /// <summary>
+        /// Take the lock on the value when it is free, returns false at once when it is held
+        /// </summary>
+        public bool GetLock(TK lockValue)
+        {
+            return HeldValues.TryAdd(lockValue, true);
+        }
+
+        public void Release(TK lockValue)
+        {
+            HeldValues.TryRemove(lockValue, out _);
+        }
+
+        public bool LockedAction(TK lockValue, Action<CancellationToken> action)
+        {
+            return this.LockedAction(lockValue, LockDefaults.ExpirationTimeout ?? LockDefaults.DefaultMaximumTimeout, action);
+        }
+
+        public bool LockedAction(TK lockValue, TimeSpan expiration, Action<CancellationToken> action)
+        {
+            return this.LockedAction(lockValue, expiration, action, null);
+        }
+
+        public bool LockedAction(TK lockValue, TimeSpan expiration, Action<CancellationToken> action, Action<Exception> onError)
+        {
+            return this.LockedAction(lockValue, expiration, action, onError, this.CancellationToken);
+        }
+
+        public bool LockedAction(TK lockValue, TimeSpan expiration, Action<CancellationToken> action, Action<Exception> onError, CancellationToken cancellationToken)
+        {
+            return this.LockedActionAsync(lockValue, expiration, action, onError, cancellationToken).GetAwaiter().GetResult();
+        }
+
+        public bool WaitForLock(TK lockValue, TimeSpan retry, TimeSpan expiration, Action<CancellationToken> action)
+        {
+            return this.WaitForLock(lockValue, retry, expiration, action, null);
+        }
+
+        public bool WaitForLock(TK lockValue, TimeSpan retry, TimeSpan expiration, Action<CancellationToken> action, Action<Exception> onError)
+        {
+            return this.WaitForLockAsync(lockValue, retry, expiration, action, onError, this.CancellationToken).GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// Run the action under the lock, returns false at once when the value is held
+        /// </summary>
+        public Task<bool> LockedActionAsync(TK lockValue, TimeSpan expiration, Action<CancellationToken> action, Action<Exception> onError, CancellationToken cancellationToken)
+        {
+            return this.WaitForLockAsync(lockValue, TimeSpan.Zero, expiration, action, onError, cancellationToken);
+        }
+
+        /// <summary>
+        /// Keep trying to take the lock for up to retry, then run the action under it
+        /// The value is released when the action ends, whatever happened
+        /// </summary>
+        public async Task<bool> WaitForLockAsync(TK lockValue, TimeSpan retry, TimeSpan expiration, Action<CancellationToken> action, Action<Exception> onError, CancellationToken cancellationToken)
+        {
+            var giveUp = DateTime.UtcNow + retry;
+            while (!this.GetLock(lockValue))
+            {
+                if (DateTime.UtcNow >= giveUp) return false;
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    var error = new LockingCancelledException();
+                    if (onError != null) onError(error);
+                    else throw error;
+                    return false;
+                }
+                await Task.Delay(10);
+            }
+
+            try
+            {
+                return await TaskRunner.RunWithExpirationAsync(cancellationToken, expiration, action, null, onError, this.Logger);
+            }
+            finally
+            {
+                this.Release(lockValue);
+            }
+        }
     }
 
     public abstract class LockingExceptionBase : Exception
