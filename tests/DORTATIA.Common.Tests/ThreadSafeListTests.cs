@@ -16,8 +16,8 @@ namespace QuaraNo.Common.Threading.Tests
             foreach (var item in new[] { "a", "a", "b", "c" }) list.Add(item);
 
             list.Remove("b");
-            Assert.Equal(new[] { "a", "a", "c" }, list.ToArray().OrderBy(i => i));
             var expected = new List<string> { "a", "a", "c" };
+            Assert.Equal(expected, list.ToArray().OrderBy(i => i));
             var first = list.Peek();
             Assert.Equal(first, list.PopFirst());
             expected.Remove(first);
