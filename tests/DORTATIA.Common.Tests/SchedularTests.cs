@@ -39,6 +39,10 @@ namespace QuaraNo.Common.Threading.Tests
         {
             var logger = new RecordingLogger();
             var schedular = new Schedular { Logger = logger };
+            var running = new SchedularItem { SingleInstance = true };
+            running.SetMinute("*");
+            running.Execute(DateTime.Now); // an instance of it still runs
+            schedular.Add(running);
             var failing = new RecordingItem { Fails = true };
             var any = new RecordingItem();
             var unset = new RecordingItem();
@@ -55,6 +59,7 @@ namespace QuaraNo.Common.Threading.Tests
             Assert.Equal(1, failing.Runs);
             Assert.Equal(1, any.Runs);
             Assert.Equal(0, unset.Runs);
+            Assert.True(running.Executing);
             Assert.IsType<InvalidOperationException>(Assert.Single(logger.Errors));
         }
 

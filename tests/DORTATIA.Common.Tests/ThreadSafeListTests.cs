@@ -1,7 +1,9 @@
 namespace QuaraNo.Common.Threading.Tests
 {
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Threading.Tasks;
     using Xunit;
 
     public class ThreadSafeListTests
@@ -26,6 +28,20 @@ namespace QuaraNo.Common.Threading.Tests
 
             Assert.Equal(1, unique.Count);
             Assert.Equal(0, list.Count);
+        }
+
+        [Fact]
+        public void AddRemoveAndPopFirstOnManyThreadsLoseAndRepeatNothing()
+        {
+            var list = new ThreadSafeList<string>();
+            var adding = Task.Run(() => { for (var i = 0; i < 2000; i++) list.Add(i.ToString()); });
+            while (!adding.IsCompleted) list.Remove("none");
+            adding.Wait();
+            Assert.Equal(2000, list.Count);
+
+            var popped = new ConcurrentBag<string>();
+            Parallel.For(0, 2000, i => popped.Add(list.PopFirst()));
+            Assert.Equal(2000, popped.Distinct().Count());
         }
     }
 }

@@ -36,7 +36,7 @@ namespace QuaraNo.Common.Threading
         public static async Task DefaultWaitForLockAsync<T, TK>(this ILock<T, TK> executionLock, TK lockValue, Action<CancellationToken> onAction, CancellationToken cancellationToken)
             where TK : struct
         {
-            await DefaultWaitForLockAsync(executionLock, lockValue, onAction, null, cancellationToken);
+            await DefaultWaitForLockAsync(executionLock, lockValue, onAction, null, cancellationToken).ConfigureAwait(false);
         }
 
         public static async Task DefaultWaitForLockAsync<T, TK>(this ILock<T, TK> executionLock, TK lockValue
@@ -49,7 +49,7 @@ namespace QuaraNo.Common.Threading
             if (!await executionLock.WaitForLockAsync(lockValue
                 , retry.HasValue && retry.Value.TotalMilliseconds > 0 ? retry.Value : TimeSpan.FromSeconds(30)
                 , expiration.TotalMilliseconds > 0 ? expiration : LockDefaults.DefaultMaximumTimeout
-                , onAction, onError, cancellationToken)) throw new LockingTimeoutException();
+                , onAction, onError, cancellationToken).ConfigureAwait(false)) throw new LockingTimeoutException();
         }
 
 
@@ -143,12 +143,12 @@ namespace QuaraNo.Common.Threading
                     else throw error;
                     return false;
                 }
-                await Task.Delay(10);
+                await Task.Delay(10).ConfigureAwait(false);
             }
 
             try
             {
-                return await TaskRunner.RunWithExpirationAsync(cancellationToken, expiration, action, null, onError, this.Logger);
+                return await TaskRunner.RunWithExpirationAsync(cancellationToken, expiration, action, null, onError, this.Logger).ConfigureAwait(false);
             }
             finally
             {

@@ -28,7 +28,7 @@ namespace QuaraNo.Common.Threading
         protected System.Threading.Timer _scheduleTimer;
 
 
-        const int TimeoutInSeconds = 60; // check every minute
+        const int TimeoutInSeconds = 30; // check twice a minute, so a late tick misses no minute
 
         public Schedular() { }
 
@@ -69,7 +69,8 @@ namespace QuaraNo.Common.Threading
             foreach (var it in ScheduleItems)
             {
 
-                if (it.IsMatch(triggerMoment))
+                // a single instance item that still runs is skipped, and keeps its Executing flag
+                if (it.IsMatch(triggerMoment) && !(it.SingleInstance && it.Executing))
                 {
 
                     try { it.Execute(triggerMoment); }

@@ -49,14 +49,14 @@ namespace QuaraNo.Common.Threading
                 }, localCancellation.Token);
 
                 // wait for the first to complete
-                if((await Task.WhenAny(longRunningTask, Task.Delay(expiration, localCancellation.Token))) != longRunningTask)
+                if((await Task.WhenAny(longRunningTask, Task.Delay(expiration)).ConfigureAwait(false)) != longRunningTask)
                 {
                     logger?.LogWarning("Task run expired");
 
                     localCancellation.Cancel(); // cancel our task now, because we expired...
 
                     // before triggering onExpired, give the  task time to finish
-                    if(!taskEnded.WaitOne(60000))
+                    if(!((IAsyncResult)longRunningTask).AsyncWaitHandle.WaitOne(60000))
                     {
                         logger?.LogWarning("Task expired but didnt finish after waiting 1 minute");
                         throw new Exception("Expired task did not exit within the expected time");

@@ -10,6 +10,7 @@ namespace QuaraNo.Common.Threading
     {
         ConcurrentBag<T> _list = new ConcurrentBag<T>();
         bool _OnlyOneInstance;
+        readonly object _lock = new object();
 
         public ThreadSafeList() { }
         public ThreadSafeList(bool UniqueList) { this._OnlyOneInstance = UniqueList; }
@@ -30,8 +31,11 @@ namespace QuaraNo.Common.Threading
         /// </summary>
         public void Add(T obj)
         {
-            if (!this._OnlyOneInstance || !this._list.Contains(obj))
-                this._list.Add(obj);
+            lock (this._lock)
+            {
+                if (!this._OnlyOneInstance || !this._list.Contains(obj))
+                    this._list.Add(obj);
+            }
         }
 
         /// <summary>
@@ -39,9 +43,12 @@ namespace QuaraNo.Common.Threading
         /// </summary>
         public void Remove(T obj)
         {
-            var items = this._list.ToList();
-            items.Remove(obj);
-            this._list = new ConcurrentBag<T>(items);
+            lock (this._lock)
+            {
+                var items = this._list.ToList();
+                items.Remove(obj);
+                this._list = new ConcurrentBag<T>(items);
+            }
         }
 
         /// <summary>
@@ -49,7 +56,7 @@ namespace QuaraNo.Common.Threading
         /// </summary>
         public void Clear()
         {
-            this._list = new ConcurrentBag<T>();
+            lock (this._lock) this._list = new ConcurrentBag<T>();
         }
 
         /// <summary>
@@ -67,13 +74,16 @@ namespace QuaraNo.Common.Threading
         /// <returns></returns>
         public T PopFirst()
         {
-            var ret = this._list.FirstOrDefault();
-            if(ret != null)
+            lock (this._lock)
             {
-                this.Remove(ret);
-            }
+                var ret = this._list.FirstOrDefault();
+                if(ret != null)
+                {
+                    this.Remove(ret);
+                }
 
-            return ret;
+                return ret;
+            }
         }
 
 
