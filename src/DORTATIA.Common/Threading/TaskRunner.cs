@@ -26,7 +26,6 @@ namespace QuaraNo.Common.Threading
 
                 bool hasException = false;
                 Exception exception = null;
-                var taskEnded = new ManualResetEvent(false);
 
                 // use longrunning task type for custom threadpool processing
                 Task longRunningTask = Task.Run(() =>
@@ -43,8 +42,6 @@ namespace QuaraNo.Common.Threading
                         exception = ex;
                         logger?.LogError(ex, ex.Message);
                     }
-
-                    taskEnded.Set();
 
                 }, localCancellation.Token);
 
