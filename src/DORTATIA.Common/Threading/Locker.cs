@@ -41,11 +41,11 @@ namespace QuaraNo.Common.Threading
         public void GetLock(T id, U current, int maxAttempts, int waitTimeout)
         {
             // wait for the resource to be freed up
-            int ei = maxAttempts;
+            int attemptsLeft = maxAttempts;
 
             LockObject<T, U> oldLock = null;
 
-            while (Math.Max(0, ei--) > 0)
+            while (attemptsLeft-- > 0)
             {
                 if (oldLock != null) oldLock.WaitForReset.WaitOne(waitTimeout);
                 lock (Locks)
