@@ -57,9 +57,9 @@ namespace QuaraNo.Common.Threading
         
         protected virtual void TimerCall(object state)
         {
-            var min = _ScheduleLastRun = DateTime.Now;
+            var now = _ScheduleLastRun = DateTime.Now;
            
-            this.ExecuteScheduledItems(min, this._scheduleList.ToList());
+            this.ExecuteScheduledItems(now, this._scheduleList.ToList());
 
         }
 
@@ -168,7 +168,7 @@ namespace QuaraNo.Common.Threading
 
         public virtual bool IsMatch(DateTime current)
         {
-            var lastMatch = false;
+            var isMatch = false;
             // check if we have a match, if we already matched, we cannot again
             // avoids executing commands mulitple times
             var matchkey = current.ToString("yyyyMMddHHmm");
@@ -185,10 +185,10 @@ namespace QuaraNo.Common.Threading
                 if (this._dayofweek == -2 || (this._dayofweek > -1 && (int)current.DayOfWeek == this._dayofweek % 7)) matches += (int)eScheduleMatches.dayofweek;
 
                 if (req > 0)
-                    lastMatch = (matches == req);
+                    isMatch = (matches == req);
                 this._lastmatch = matchkey;
             }
-            return lastMatch;
+            return isMatch;
         }
 
         public virtual void ResetExecuting()
