@@ -52,10 +52,6 @@ namespace QuaraNo.Common.Threading
                 if (callback != null) callback(uid);
                 return true;
             }
-            catch
-            {
-                throw;
-            }
             finally
             {
                 RemoveCurrentWaitEvent(uid);
